@@ -8,6 +8,5 @@ internal static class ApplicationConfiguration
         // created.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

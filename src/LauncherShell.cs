@@ -273,7 +273,7 @@ internal sealed class MainForm : Form
         NativeMethods.ReleaseCapture();
         // HTCAPTION in wParam makes Windows treat the press as a title-bar press, running its own
         // move and snap behavior.
-        NativeMethods.SendMessage(Handle, NativeMethods.WmNcLButtonDown, NativeMethods.HtCaption, IntPtr.Zero);
+        NativeMethods.SendMessage(Handle, NativeMethods.WmNcLButtonDown, (IntPtr)NativeMethods.HtCaption, IntPtr.Zero);
     }
 
     void ToggleWindowMode()
@@ -359,7 +359,7 @@ internal sealed class MainForm : Form
                 // Zero or a negative port adds no debugging flag.
                 if (_config.RemoteDebugPort > 0)
                     browserArguments += $" --remote-debugging-port={_config.RemoteDebugPort}";
-                var options = new CoreWebView2EnvironmentOptions(browserArguments: browserArguments);
+                var options = new CoreWebView2EnvironmentOptions(additionalBrowserArguments: browserArguments);
                 var environment = await CoreWebView2Environment.CreateAsync(
                     browserExecutableFolder: null, userDataFolder: Paths.WebViewDataDir(_slot.Index), options);
                 await _web.EnsureCoreWebView2Async(environment);

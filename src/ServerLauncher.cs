@@ -29,7 +29,7 @@ internal static class ServerLauncher {
     /// Makes sure the server is reachable. Returns null on success, or a
     /// human-readable error message.
     /// </summary>
-    public static async Task<string?> EnsureRunningAsync(LauncherConfig config, CancellationToken token) {
+    public static async Task<string?> EnsureRunningAsync(LauncherConfig config, CancellationToken token = default) {
         // already running (another launch, or a server the user is running by hand)
         if (await IsHealthyAsync(config.Url, token)) return null;
 
@@ -107,16 +107,16 @@ internal static class ServerLauncher {
         return "The game server did not start in time.";
     }
 
-    public static async Task<bool> IsHealthyAsync(string baseUrl, CancellationToken token) {
+    public static async Task<bool> IsHealthyAsync(string baseUrl, CancellationToken token = default) {
         try {
             // Without the trailing slash, relative resolution would replace the last path segment
             // of the base URL instead of appending api/health.
-            var normalized = baseUrl.EndsWith('/') ? baseUrl : baseUrl + "/";
+            var normalized = baseUrl.EndsWith("/") ? baseUrl : baseUrl + "/";
             using var response = await Http.GetAsync(new Uri(new Uri(normalized), "api/health"), token);
             if (!response.IsSuccessStatusCode) return false;
 
             // be sure it is our server rather than some other web page
-            var body = await response.Content.ReadAsStringAsync(token);
+            var body = await response.Content.ReadAsStringAsync();
             // A 2xx from an unrelated page is rejected unless the body holds this marker.
             return body.Contains("MobileConquer", StringComparison.Ordinal);
         } catch {
@@ -127,9 +127,8 @@ internal static class ServerLauncher {
     public static void Stop() {
         try {
             if (_server is { HasExited: false }) {
-                // Kills the whole tree so processes the server spawned do not outlive the
-                // launcher.
-                _server.Kill(entireProcessTree: true);
+                // net48 kills only the server process itself, not processes it spawned.
+                _server.Kill();
             }
         } catch {
             // best effort
