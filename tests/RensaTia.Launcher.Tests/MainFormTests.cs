@@ -82,13 +82,15 @@ public sealed class MainFormTests
 {
     const string Dead = "http://127.0.0.1:8095/";
 
+    static LauncherConfig WithServer() => new()
+    {
+        Url = ServerLauncherTests.LocalUrl, AutoStartServer = true, ServerDirectory = ServerLauncherTests.ServerDirectory
+    };
+
     [Fact]
     public async Task StartsTheServerOpensTheGameAndStopsTheServerOnClose()
     {
-        var config = new LauncherConfig
-        {
-            Url = ServerLauncherTests.LocalUrl, AutoStartServer = true, ServerDirectory = ServerLauncherTests.ServerDirectory
-        };
+        LauncherConfig config = WithServer();
         using (var host = new FormHost(config))
         {
             host.WaitFor(() => !host.OverlayVisible);
@@ -123,10 +125,7 @@ public sealed class MainFormTests
     [Fact]
     public void BrowserEventsFollowTheLauncherPolicy()
     {
-        var config = new LauncherConfig
-        {
-            Url = ServerLauncherTests.LocalUrl, AutoStartServer = true, ServerDirectory = ServerLauncherTests.ServerDirectory
-        };
+        LauncherConfig config = WithServer();
         using var host = new FormHost(config);
         host.WaitFor(() => !host.OverlayVisible);
 
