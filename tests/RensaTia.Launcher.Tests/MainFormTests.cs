@@ -90,8 +90,7 @@ public sealed class MainFormTests
     [Fact]
     public async Task StartsTheServerOpensTheGameAndStopsTheServerOnClose()
     {
-        LauncherConfig config = WithServer();
-        using (var host = new FormHost(config))
+        using (var host = new FormHost(WithServer()))
         {
             host.WaitFor(() => !host.OverlayVisible);
             Assert.Contains("RensaTia stand-in world", host.Get(() => host.Web.Text));
