@@ -17,7 +17,7 @@ internal static class ServerLauncher {
     };
 
     private static Process? _server;
-    private static StreamWriter? _log;
+    private static TextWriter? _log;
 
     /// <summary>
     /// False when this launcher did not start the server, so a hand-run server is never treated as
@@ -50,8 +50,9 @@ internal static class ServerLauncher {
 
         // truncated up front so the file can be opened for viewing immediately
         try {
-            // AutoFlush lets the log be read while the server is still writing.
-            _log = new StreamWriter(Paths.ServerLog, append: false) { AutoFlush = true };
+            // AutoFlush lets the log be read while the server is still writing; Synchronized
+            // serializes the output and error handlers, which run on separate pool threads.
+            _log = TextWriter.Synchronized(new StreamWriter(Paths.ServerLog, append: false) { AutoFlush = true });
         } catch {
             _log = null; // logging is best-effort, never fatal
         }
