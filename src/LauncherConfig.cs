@@ -73,9 +73,11 @@ public sealed class LauncherConfig
         }
         catch
         {
-            // Unreadable or malformed JSON silently yields the built-in defaults instead of
-            // stopping the launch.
-            return new LauncherConfig();
+            // Unreadable or malformed JSON yields the built-in defaults instead of stopping the
+            // launch; with --local, the same local defaults as when no file exists.
+            return localProduct
+                ? new LauncherConfig { Url = LocalUrl, AutoStartServer = true, UserAgent = null }
+                : new LauncherConfig();
         }
     }
 }
