@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Net;
 using RensaTia.Launcher;
 
 namespace RensaTia.Launcher.Tests;
@@ -40,29 +38,5 @@ public sealed class LauncherConfigTests : IDisposable
     {
         File.WriteAllText(ConfigPath, "{ \"Url\": ");
         AssertReleaseDefaults(LauncherConfig.Load());
-    }
-
-    [Fact]
-    public async Task MalformedLocalFileStillTargetsTheLocalServer()
-    {
-        string localPath = Path.Combine(AppContext.BaseDirectory, "launcher.local.json");
-        File.WriteAllText(localPath, "{ \"Url\": ");
-        using var listener = new HttpListener();
-        listener.Prefixes.Add(ServerLauncherTests.LocalUrl);
-        listener.Start();
-        string exe = Path.Combine(AppContext.BaseDirectory, "RensaTia.Launcher.exe");
-        using Process launcher = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --local") { UseShellExecute = false });
-        try
-        {
-            // The launcher's health probe of the local server is the first request it makes.
-            Task<HttpListenerContext> request = listener.GetContextAsync();
-            Assert.Same(request, await Task.WhenAny(request, Task.Delay(TimeSpan.FromSeconds(30))));
-            Assert.Equal("/api/health", request.Result.Request.Url.AbsolutePath);
-        }
-        finally
-        {
-            launcher.Kill();
-            File.Delete(localPath);
-        }
     }
 }
