@@ -526,7 +526,7 @@ internal sealed class MainForm : Form
     static Icon? LoadAppIcon()
     {
         using var stream = System.Reflection.Assembly.GetExecutingAssembly()
-            .GetManifestResourceStream("RensaTia.Launcher.assets.tqzf.ico");
+            .GetManifestResourceStream("RensaTia.Launcher.assets.app.ico");
         return stream is null ? null : new Icon(stream);
     }
 
