@@ -58,9 +58,7 @@ public sealed class LauncherConfig
         // With no file at all, --local still gets the local URL, the server auto-start and the
         // stock user agent, so it works without a config file.
         if (!File.Exists(path))
-            return localProduct
-                ? new LauncherConfig { Url = LocalUrl, AutoStartServer = true, UserAgent = null }
-                : new LauncherConfig();
+            return Defaults();
         // Missing JSON properties keep their initializer values, so a partial file only overrides
         // the keys it names.
         try
@@ -75,9 +73,11 @@ public sealed class LauncherConfig
         {
             // Unreadable or malformed JSON yields the built-in defaults instead of stopping the
             // launch; with --local, the same local defaults as when no file exists.
-            return localProduct
-                ? new LauncherConfig { Url = LocalUrl, AutoStartServer = true, UserAgent = null }
-                : new LauncherConfig();
+            return Defaults();
         }
+
+        LauncherConfig Defaults() => localProduct
+            ? new LauncherConfig { Url = LocalUrl, AutoStartServer = true, UserAgent = null }
+            : new LauncherConfig();
     }
 }
